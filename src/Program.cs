@@ -1,0 +1,59 @@
+/*
+ * Allows only one copy of the tray app to run per session by holding a named mutex. A second
+ * launch signals a named auto-reset event and exits. The first copy waits on that event on a
+ * thread-pool thread and posts each signal to the UI thread as a request to show its window.
+ */
+using System;
+using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+using System.Security.Principal;
+using System.Web.Script.Serialization;
+
+namespace Purrge {
+    internal static class Program {
+        const string MutexName = @"Local\ZenriRia.Purrge.App";
+        const string ShowEventName = @"Local\ZenriRia.Purrge.Show";
+
+        [STAThread]
+        static void Main(string[] args) {
+            bool created;
+            // The mutex is requested already owned, so created is false exactly when another
+            // process in this session holds the name.
+            var mutex = new System.Threading.Mutex(true, MutexName, out created);
+            try {
+                if (!created) {
+                    // Already running — hand the second launch to it and exit quietly.
+                    try {
+                        using (var wake = EventWaitHandle.OpenExisting(ShowEventName)) wake.Set();
+                    } catch { }
+                    return;
+                }
+
+                Application.EnableVisualStyles();
+                Application.SetCompatibleTextRenderingDefault(false);
+                Application.ThreadException += (s, e) => Core.Log("未处理的错误：" + e.Exception);
+                AppDomain.CurrentDomain.UnhandledException += (s, e) => Core.Log("未处理的错误：" + e.ExceptionObject);
+                // So the "show the window" event can be handled on the UI thread.
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+
+                bool quiet = Array.Exists(args, a => a == "--autostart");
+                var app = new TrayApp(quiet);
+
+                using (var wake = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName)) {
+                    var ui = SynchronizationContext.Current;
+                    // ui was captured on the main thread after the context was installed above.
+                    // Timeout -1 waits forever, and executeOnlyOnce false re-arms the wait after
+                    // every signal, so each later launch produces another show request.
+                    ThreadPool.RegisterWaitForSingleObject(wake, (o, timedOut) =>
+                        ui.Post(_ => app.ShowFromSecondInstance(), null), null, -1, false);
+                    Application.Run(app);
+                }
+                GC.KeepAlive(mutex);
+            } finally {
+                mutex?.Dispose();
+            }
+        }
+    }
+}
