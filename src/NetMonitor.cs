@@ -20,9 +20,10 @@ namespace Purrge {
 
         /// <summary>
         /// Only one target is pinged at a time. After three failures in a row the next target is
-        /// used, wrapping back to the first.
+        /// used, wrapping back to the first. PURRGE_APP_PING_TARGETS, comma-separated, replaces them.
         /// </summary>
-        static readonly string[] Targets = { "223.5.5.5", "119.29.29.29", "1.1.1.1" };
+        static readonly string[] Targets = Environment.GetEnvironmentVariable("PURRGE_APP_PING_TARGETS")?.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries) is string[] t && t.Length > 0
+            ? t : new[] { "223.5.5.5", "119.29.29.29", "1.1.1.1" };
         /// <summary>
         /// Matched as substrings against the lowercased name plus description. Any hit excludes the
         /// adapter.

@@ -22,6 +22,9 @@ namespace Purrge {
             // The mutex is requested already owned, so created is false exactly when another
             // process in this session holds the name.
             var mutex = new System.Threading.Mutex(true, MutexName, out created);
+            // Mono keeps the mutex to this process, so elsewhere the loopback signal decides too.
+            bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            if (!windows && created) created = !InstanceSignal.SignalOther();
             try {
                 if (!created) {
                     // Already running — hand the second launch to it and exit quietly.
@@ -48,6 +51,7 @@ namespace Purrge {
                     // every signal, so each later launch produces another show request.
                     ThreadPool.RegisterWaitForSingleObject(wake, (o, timedOut) =>
                         ui.Post(_ => app.ShowFromSecondInstance(), null), null, -1, false);
+                    if (!windows) InstanceSignal.Listen(() => ui.Post(_ => app.ShowFromSecondInstance(), null));
                     Application.Run(app);
                 }
                 GC.KeepAlive(mutex);

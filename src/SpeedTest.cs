@@ -255,8 +255,8 @@ namespace Purrge
             try
             {
                 // Uses the same "probe" group as Probe, so the idle pings can reuse this
-                // connection.
-                var req = Req("https://mensura.cdn-apple.com/api/v1/gm/config", "probe", 8000);
+                // connection. PURRGE_APP_SPEEDTEST_CONFIG points it at another server.
+                var req = Req(Environment.GetEnvironmentVariable("PURRGE_APP_SPEEDTEST_CONFIG") ?? "https://mensura.cdn-apple.com/api/v1/gm/config", "probe", 8000);
                 // Cancellation aborts the request, which surfaces as an exception from the await.
                 using (ct.Register(req.Abort))
                 using (var resp = (HttpWebResponse)await req.GetResponseAsync())
