@@ -114,7 +114,8 @@ namespace Purrge.Tests {
             home.Close();
             Until(() => Field<ReviewSession>(app, "session") == null, "closing stops the session");
             Assert.Empty(dialogs);
-            Call(App(out var h2) is var app2 ? h2 : null, "openRun", A("id", "1999-x"));
+            var app2 = App(out var home2);
+            Call(home2, "openRun", A("id", "1999-x"));
             Until(() => dialogs.Contains("没能打开审查页面"), "failure dialog");
             Assert.Equal(IconAnimator.Phase.Failed, Field<IconAnimator>(app2, "anim").Current);
             Quit(app2); Quit(app);
