@@ -21,9 +21,9 @@ namespace Purrge.Tests {
         public void SecondLaunchExitsAndFirstKeepsRunning() {
             var exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AppTests).Assembly.CodeBase).LocalPath), "Purrge.exe");
             Process Launch(string args) => Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false });
+            var port = Path.Combine(Data, "instance.port");
             var first = Launch("--autostart");
             try {
-                var port = Path.Combine(Data, "instance.port");
                 var end = DateTime.Now.AddSeconds(30);
                 while (!File.Exists(port) && DateTime.Now < end) System.Threading.Thread.Sleep(200);
                 var second = Launch("");
