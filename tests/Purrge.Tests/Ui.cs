@@ -75,13 +75,21 @@ namespace Purrge.Tests {
         /// <summary>Titles of the app's dialogs, each closed as soon as it shows.</summary>
         public static List<string> AutoCloseDialogs() {
             var seen = new List<string>();
-            Dialogs.ModalShown = () => { seen.Add(Application.OpenForms.Cast<Form>().Last().Text); Dialogs.CancelCurrent(); };
+            Dialogs.ModalShown = () => {
+                var f = Application.OpenForms.Cast<Form>().Last();
+                seen.Add(f.Text);
+                f.BeginInvoke((Action)(() => Dialogs.CancelCurrent()));
+            };
             return seen;
         }
 
         /// <summary>A tray app started as the program starts it, with its home window open.</summary>
         public static TrayApp App(out HomeForm home) {
+            var test = Dialogs.ModalShown;
             var app = new TrayApp(false);
+            // The app sets its own hook for the ball; the test's runs after it.
+            var own = Dialogs.ModalShown;
+            Dialogs.ModalShown = () => { own?.Invoke(); test?.Invoke(); };
             home = Field<HomeForm>(app, "home");
             return app;
         }
