@@ -193,10 +193,11 @@ namespace Purrge {
             foreach (var n in all) {
                 try {
                     if (n.OperationalStatus != OperationalStatus.Up || !IsPhysical(n)) continue;
-                    var s = n.GetIPStatistics();
                     // Counters are kept for every qualifying adapter, including those without a
-                    // gateway, so all of them add to the totals.
-                    result[n.Id] = (s.BytesReceived, s.BytesSent);
+                    // gateway, so all of them add to the totals. Where GetIPStatistics is not
+                    // implemented (Mono), the IPv4 statistics hold the same two counters.
+                    try { var s = n.GetIPStatistics(); result[n.Id] = (s.BytesReceived, s.BytesSent); }
+                    catch (NotImplementedException) { var s = n.GetIPv4Statistics(); result[n.Id] = (s.BytesReceived, s.BytesSent); }
                     // Addresses beginning with "0." do not count as gateways. The first adapter
                     // with a gateway becomes primary, and only a wired adapter can replace a Wi-Fi
                     // pick.

@@ -190,7 +190,10 @@ namespace Purrge.Tests {
             var net = Call(home, "netWatch", A("on", true));
             Assert.True(Core.Bool(net, "running"));
             Until(() => NetMonitor.Shared.Pings.Count >= 2, "pings", 15);
-            Assert.Contains(Core.Str(Call(home, "net"), "health"), new[] { "good", "offline", "unknown" });
+            var state = Call(home, "net");
+            Assert.NotEqual("未连接", Core.Str(state, "iface"));
+            Assert.Equal("good", Core.Str(state, "health"));
+            Assert.True(state.ContainsKey("latency"));
             Assert.Equal("bits", Core.Str(Call(home, "netPref", A("k", "unit", "v", "bits")), "unit"));
             Call(home, "netPref", A("k", "unit", "v", "bytes"));
             Quit(app);
