@@ -21,6 +21,9 @@ namespace Purrge {
         const int Ball = 56, NetHeight = 34;
         Point downAt;
         bool dragging;
+        // The menu last shown, disposed when the next one is shown or the ball is disposed, so
+        // no finalizer disposes it after the message loop has ended.
+        ContextMenuStrip shown;
 
         [DllImport("user32.dll")] static extern bool EnableWindow(IntPtr hWnd, bool enable);
 
@@ -57,7 +60,7 @@ namespace Purrge {
         }
 
         void Up(MouseEventArgs e, Func<ContextMenuStrip> menu) {
-            if (e.Button == MouseButtons.Right) { menu?.Invoke()?.Show(Cursor.Position); return; }
+            if (e.Button == MouseButtons.Right) { shown?.Dispose(); shown = menu?.Invoke(); shown?.Show(Cursor.Position); return; }
             if (e.Button != MouseButtons.Left) return;
             if (!dragging) { Clicked?.Invoke(); return; }
             dragging = false;
@@ -81,6 +84,11 @@ namespace Purrge {
             var old = face.Image;
             face.Image = IconArt.Draw(cat, f, Ball - 12, Color.White);
             old?.Dispose();
+        }
+
+        protected override void Dispose(bool disposing) {
+            if (disposing) shown?.Dispose();
+            base.Dispose(disposing);
         }
 
         public void SetTip(string text) { tip.SetToolTip(face, text); tip.SetToolTip(net, text); }

@@ -883,6 +883,7 @@ namespace Purrge {
             Core.KillTree(loginProcess);
             // Hidden explicitly so the icon leaves the tray before the loop ends.
             tray.Visible = false;
+            tray.ContextMenuStrip.Dispose();
             ball?.Close();
             home?.Close();
             ExitThread();

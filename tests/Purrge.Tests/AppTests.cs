@@ -178,9 +178,18 @@ namespace Purrge.Tests {
             Assert.True(ball.NetVisible);
             ball.Clicked();
             Assert.True(Field<HomeForm>(app, "home").Visible);
+            // Each right-click builds a menu; the one shown before and the last are disposed
+            // while the app runs, so no finalizer disposes them after the loop (a crash on Mono).
+            var menus = new List<ContextMenuStrip>();
+            Func<ContextMenuStrip> Keep(Func<ContextMenuStrip> f) => () => { var m = f(); menus.Add(m); return m; };
+            ball.MenuProvider = Keep(ball.MenuProvider); ball.NetMenuProvider = Keep(ball.NetMenuProvider);
+            Invoke(Field<PictureBox>(ball, "face"), "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+            Invoke(Field<Label>(ball, "net"), "OnMouseUp", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+            Assert.Equal(new[] { true, false }, menus.Select(m => m.IsDisposed));
             Invoke(app, "SetBall", false, false);
             Assert.False(ball.Visible);
             Quit(app);
+            Assert.True(menus[1].IsDisposed && Field<NotifyIcon>(app, "tray").ContextMenuStrip.IsDisposed);
         });
 
         [Fact]
