@@ -18,7 +18,7 @@ namespace Purrge {
         public Dictionary<string, object> ToDict() {
             // Null round-trip times are left out rather than stored. FromDict treats a missing key
             // and a null value the same way.
-            var d = new Dictionary<string, object> { ["down"] = Down, ["up"] = Up, ["viaProxy"] = ViaProxy, ["at"] = Unix(At) };
+            var d = new Dictionary<string, object> { ["down"] = Down, ["up"] = Up, ["viaProxy"] = ViaProxy, ["at"] = Unix(At), ["endpoint"] = Endpoint };
             if (IdleRTT != null) d["idleRTT"] = IdleRTT.Value;
             if (LoadedRTT != null) d["loadedRTT"] = LoadedRTT.Value;
             return d;
@@ -28,7 +28,8 @@ namespace Purrge {
             return new SpeedResult {
                 Down = Core.Num(d, "down"), Up = Core.Num(d, "up"),
                 IdleRTT = Opt("idleRTT"), LoadedRTT = Opt("loadedRTT"),
-                ViaProxy = Core.Bool(d, "viaProxy"), At = FromUnix(Core.Num(d, "at"))
+                ViaProxy = Core.Bool(d, "viaProxy"), At = FromUnix(Core.Num(d, "at")),
+                Endpoint = Core.Str(d, "endpoint", null)
             };
         }
         /// <summary>
