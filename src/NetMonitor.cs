@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Windows.Forms;
 
 namespace Purrge {
     sealed class NetMonitor {

@@ -4,12 +4,8 @@
  * thread-pool thread and posts each signal to the UI thread as a request to show its window.
  */
 using System;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using System.Security.Principal;
-using System.Web.Script.Serialization;
 
 namespace Purrge {
     internal static class Program {
@@ -21,7 +17,7 @@ namespace Purrge {
             bool created;
             // The mutex is requested already owned, so created is false exactly when another
             // process in this session holds the name.
-            var mutex = new System.Threading.Mutex(true, MutexName, out created);
+            var mutex = new Mutex(true, MutexName, out created);
             // Mono keeps the mutex to this process, so elsewhere the loopback signal decides too.
             bool windows = Environment.OSVersion.Platform == PlatformID.Win32NT;
             if (!windows && created) created = !InstanceSignal.SignalOther();

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Web.Script.Serialization;
 
 namespace Purrge {
     internal sealed class SpeedResult {

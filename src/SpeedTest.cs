@@ -583,7 +583,7 @@ namespace Purrge
                     // Always checks the first server's large-download URL, even when the run uses
                     // the fallback server.
                     var u = new Uri(FbLarge);
-                    var p = System.Net.WebRequest.GetSystemWebProxy();
+                    var p = WebRequest.GetSystemWebProxy();
                     return !p.IsBypassed(u) && p.GetProxy(u) != u;
                 }
                 catch { return false; }
