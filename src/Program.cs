@@ -43,10 +43,10 @@ namespace Purrge {
                 using (var wake = new EventWaitHandle(false, EventResetMode.AutoReset, ShowEventName)) {
                     var ui = SynchronizationContext.Current;
                     // ui was captured on the main thread after the context was installed above.
-                    // Timeout -1 waits forever, and executeOnlyOnce false re-arms the wait after
-                    // every signal, so each later launch produces another show request.
+                    // Timeout.Infinite waits forever, and executeOnlyOnce false re-arms the wait
+                    // after every signal, so each later launch produces another show request.
                     ThreadPool.RegisterWaitForSingleObject(wake, (o, timedOut) =>
-                        ui.Post(_ => app.ShowFromSecondInstance(), null), null, -1, false);
+                        ui.Post(_ => app.ShowFromSecondInstance(), null), null, Timeout.Infinite, false);
                     if (!windows) InstanceSignal.Listen(() => ui.Post(_ => app.ShowFromSecondInstance(), null));
                     Application.Run(app);
                 }
