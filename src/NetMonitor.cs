@@ -124,7 +124,7 @@ namespace Purrge {
                 // Median of the successful pings among the last five. With an even count it takes
                 // the upper middle value: [20,30,40,90] gives index 2, which is 40.
                 var v = Pings.Skip(Math.Max(0, Pings.Count - 5)).Where(x => x != null).Select(x => x.Value).OrderBy(x => x).ToList();
-                return v.Count == 0 ? (double?)null : v[v.Count / 2];
+                return v.Count == 0 ? null : v[v.Count / 2];
             }
         }
         public double? Loss {
@@ -132,7 +132,7 @@ namespace Purrge {
                 var v = Pings.Skip(Math.Max(0, Pings.Count - 10)).ToList();
                 // Needs at least three of the last ten entries. For example, 3 nulls out of 10
                 // gives 0.3, which already counts as Poor in State.
-                return v.Count < 3 ? (double?)null : (double)v.Count(x => x == null) / v.Count;
+                return v.Count < 3 ? null : (double)v.Count(x => x == null) / v.Count;
             }
         }
         public Health State {

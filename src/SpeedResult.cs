@@ -23,7 +23,7 @@ namespace Purrge {
             return d;
         }
         public static SpeedResult FromDict(Dictionary<string, object> d) {
-            double? Opt(string k) => d.ContainsKey(k) && d[k] != null ? (double?)Core.Num(d, k) : null;
+            double? Opt(string k) => d.ContainsKey(k) && d[k] != null ? Core.Num(d, k) : null;
             return new SpeedResult {
                 Down = Core.Num(d, "down"), Up = Core.Num(d, "up"),
                 IdleRTT = Opt("idleRTT"), LoadedRTT = Opt("loadedRTT"),

@@ -330,7 +330,7 @@ namespace Purrge
                         while (await s.ReadAsync(buf, 0, buf.Length) > 0) { }
                         var code = (int)resp.StatusCode;
                         // Any 2xx or 3xx status counts as a reply.
-                        return code >= 200 && code < 400 ? sw.Elapsed.TotalMilliseconds : (double?)null;
+                        return code >= 200 && code < 400 ? sw.Elapsed.TotalMilliseconds : null;
                     }
                 }
             }
@@ -533,7 +533,7 @@ namespace Purrge
                 if (m.Item1 <= a) { first = m; hasA = true; }
                 if (m.Item1 <= b) { last = m; hasB = true; }
             }
-            return hasA && hasB && last.Item1 > first.Item1 ? (last.Item2 - first.Item2) / (last.Item1 - first.Item1) : (double?)null;
+            return hasA && hasB && last.Item1 > first.Item1 ? (last.Item2 - first.Item2) / (last.Item1 - first.Item1) : null;
         }
 
         /// <summary>「最近 2 秒」相对「再往前 2 秒」的偏差 &lt; 7% 即稳定退出</summary>
