@@ -104,9 +104,9 @@ namespace Purrge
         }
 
         // ---------- 服务器（Apple → Cloudflare 备用） ----------
-        private const string FbSmall = "https://mensura.cdn-apple.com/api/v1/gm/small";
-        private const string FbLarge = "https://mensura.cdn-apple.com/api/v1/gm/large";
-        private const string FbUpload = "https://mensura.cdn-apple.com/api/v1/gm/slurp";
+        private const string AppleSmall = "https://mensura.cdn-apple.com/api/v1/gm/small";
+        private const string AppleLarge = "https://mensura.cdn-apple.com/api/v1/gm/large";
+        private const string AppleUpload = "https://mensura.cdn-apple.com/api/v1/gm/slurp";
         private const string CfSmall = "https://speed.cloudflare.com/__down?bytes=0";
         private const string CfLarge = "https://speed.cloudflare.com/__down?bytes=50000000";
         private const string CfUpload = "https://speed.cloudflare.com/__up";
@@ -114,7 +114,7 @@ namespace Purrge
         /// The active endpoints start at the first server's defaults. They persist across runs and
         /// change only in FetchConfig.
         /// </summary>
-        private string urlSmall = FbSmall, urlLarge = FbLarge, urlUpload = FbUpload;
+        private string urlSmall = AppleSmall, urlLarge = AppleLarge, urlUpload = AppleUpload;
 
         // ---------- 计时 ----------
         private const int Streams = 6;             // 并行连接数
@@ -268,9 +268,9 @@ namespace Purrge
                     var d = Core.Obj(await sr.ReadToEndAsync());
                     if (d.TryGetValue("urls", out var u) && u is Dictionary<string, object> urls)
                     {
-                        urlSmall = Core.Str(urls, "small_https_download_url", FbSmall);
-                        urlLarge = Core.Str(urls, "large_https_download_url", FbLarge);
-                        urlUpload = Core.Str(urls, "https_upload_url", FbUpload);
+                        urlSmall = Core.Str(urls, "small_https_download_url", AppleSmall);
+                        urlLarge = Core.Str(urls, "large_https_download_url", AppleLarge);
+                        urlUpload = Core.Str(urls, "https_upload_url", AppleUpload);
                     }
                     // Records which server reported itself, so it is stored with the result.
                     Partial.Endpoint = Core.Str(d, "test_endpoint");
@@ -582,7 +582,7 @@ namespace Purrge
                 {
                     // Always checks the first server's large-download URL, even when the run uses
                     // the fallback server.
-                    var u = new Uri(FbLarge);
+                    var u = new Uri(AppleLarge);
                     var p = WebRequest.GetSystemWebProxy();
                     return !p.IsBypassed(u) && p.GetProxy(u) != u;
                 }
