@@ -511,7 +511,6 @@ namespace Purrge
                     if (ct.IsCancellationRequested) return;
                     try { await Task.Delay(300, ct).ConfigureAwait(false); } catch { return; }
                 }
-                r = null;
             }
         }
 
