@@ -379,7 +379,7 @@ namespace Purrge {
         void BuildMenu(ContextMenuStrip m) {
             // Hosted controls from the previous build, such as the usage bar, are disposed before
             // the item list is cleared.
-            foreach (var nw in m.Items.OfType<ToolStripControlHost>().ToList()) nw.Control.Dispose();
+            foreach (var host in m.Items.OfType<ToolStripControlHost>().ToList()) host.Control.Dispose();
             m.Items.Clear();
             // 网速测量开着就把实时面板放在最上面
             if (netCollect) {
@@ -627,7 +627,6 @@ namespace Purrge {
             else stageTimer.Stop();
         }
 
-        static readonly Dictionary<string, object> Ok = new Dictionary<string, object> { ["ok"] = true };
         static string OkJson => "{\"ok\":true}";
 
         // ---- 首页 JS 桥接 ----
@@ -858,8 +857,8 @@ namespace Purrge {
 
         void CheckNotices() => FetchNotices(false, changed => {
             // Counts the notices in the cache that OnNotices has just refreshed.
-            var list = Core.Obj(noticesJson).TryGetValue("notices", out var v) && v is System.Collections.ArrayList a ? a.Count : 0;
-            if (list > 0 || updateVersion != null) { OpenHome(); return; }
+            var count = Core.Obj(noticesJson).TryGetValue("notices", out var v) && v is System.Collections.ArrayList a ? a.Count : 0;
+            if (count > 0 || updateVersion != null) { OpenHome(); return; }
             Dialogs.Info("没有新公告", changed ? "已经读取了最新的公告文件，目前没有需要显示的公告。" : "公告文件没有变化。");
         });
 
