@@ -257,10 +257,10 @@ namespace Purrge
                 // Uses the same "probe" group as Probe, so the idle pings can reuse this
                 // connection. PURRGE_APP_SPEEDTEST_CONFIG points it at another server.
                 var req = Req(Environment.GetEnvironmentVariable("PURRGE_APP_SPEEDTEST_CONFIG") ?? "https://mensura.cdn-apple.com/api/v1/gm/config", "probe", 8000);
-                // Cancellation, or the 8 s timer that async calls need in place of req.Timeout,
-                // aborts the request, which surfaces as an exception from the await.
+                // Cancellation, or a timer at req.Timeout (which async calls ignore), aborts the
+                // request, which surfaces as an exception from the await.
                 using (ct.Register(req.Abort))
-                using (new Timer(_ => req.Abort(), null, 8000, Timeout.Infinite))
+                using (new Timer(_ => req.Abort(), null, req.Timeout, Timeout.Infinite))
                 using (var resp = (HttpWebResponse)await req.GetResponseAsync())
                 using (var sr = new StreamReader(resp.GetResponseStream()))
                 {
@@ -319,7 +319,7 @@ namespace Purrge
                 // 每次读 this.urlSmall：config 取到后可能已换成新地址。
                 var req = Req(urlSmall + (urlSmall.Contains("?") ? "&" : "?") + "r=" + Guid.NewGuid().ToString("N").Substring(0, 8), "probe", 8000);
                 using (ct.Register(req.Abort))
-                using (new Timer(_ => req.Abort(), null, 8000, Timeout.Infinite))
+                using (new Timer(_ => req.Abort(), null, req.Timeout, Timeout.Infinite))
                 {
                     using (var resp = (HttpWebResponse)await req.GetResponseAsync())
                     using (var s = resp.GetResponseStream())
